@@ -1,0 +1,595 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Security.Permissions;
+using System.Runtime.ConstrainedExecution;
+using System.Collections;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+using Galdadex;
+
+
+
+
+/// Structure representing an assembly
+///////////////////////////////////////
+public class NvDotnetEnv: IDisposable
+{
+  public ServiceEntryPoint obj;
+  public string ServiceName;
+
+  private void Cleanup()
+  {
+    Clear();
+  }
+
+  public NvDotnetEnv()
+  {
+    ServiceName="";
+    obj=null;
+  }
+
+  private void CleanupManaged()
+  {
+    Cleanup();
+  }
+
+  public void Clear()
+  {
+    UnLoadClass();
+  }
+
+  public int LoadClass(String DirName,String ClassName)
+  {
+    int result;
+    AppDomain domain;
+    String MyType;
+    Exception TheError;
+
+    MyType=null;
+    domain=null;
+    TheError=null;
+    // Any previously loaded object is disposed first, so an environment holds at most one service
+    // object.
+    UnLoadClass();
+    MyType="SERVICE";
+    // Domains are keyed by type "SERVICE" plus ServiceName, so ServiceName must be set before
+    // loading. Returns 0 when no domain is available.
+    domain=Globals.Domains.GetAdd(MyType,ServiceName);
+    if (domain==null) return(0);
+
+    try
+    {
+      // DirName is the assembly file path and ClassName the full type name. The object is created
+      // in the service domain and used here through a proxy.
+      obj=(ServiceEntryPoint)domain.CreateInstanceFromAndUnwrap
+        (DirName,ClassName); 
+    }
+    catch (Exception e)
+    {
+      TheError=e;
+      Console.Write("Error CreateInstanceFromAndUnwrap: ");
+      Console.WriteLine(TheError.Message);   
+      return(0);
+    }
+
+    return(1);
+  }
+
+  public void UnLoadClass()
+  {
+    if (obj!=null)
+    {
+      IDisposable SelfDestruct;
+
+      // Only objects that implement IDisposable are disposed. The reference is dropped in every
+      // case.
+      SelfDestruct=obj as IDisposable;
+      if (SelfDestruct!=null)
+      {
+        SelfDestruct.Dispose();
+      }
+      obj=null;
+    }
+  }
+
+///////////////////////
+
+  protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+  {
+    // Both paths run the same cleanup, which unloads the class.
+    if (disposing)
+    {
+      CleanupManaged();
+    }
+    else
+    {
+      Cleanup();
+    }
+  }
+
+  public void Dispose()
+  {
+    Dispose(true);
+    GC.SuppressFinalize(this);
+  }
+   
+
+////////////////////////
+} 
+
+
+/// List of .NET environments
+/////////////////////////////
+public class NvDotnetEnvList
+{
+  Hashtable Environments;
+  Object ProtectEnvironments;
+
+  public NvDotnetEnvList()
+  {
+    ProtectEnvironments=new Object();
+    Environments=new Hashtable();
+  }
+
+  public void AddDotnetEnv(String ServiceName,NvDotnetEnv DotnetEnv)
+  {
+    NvDotnetEnv MyEnv;
+
+    Monitor.Enter(ProtectEnvironments);
+    MyEnv=null;
+    if (Environments.Contains(ServiceName))
+    {
+      MyEnv=(NvDotnetEnv)Environments[ServiceName];
+      Environments.Remove(ServiceName);
+      // Re-adding the same instance under its name keeps it alive, while a different previous
+      // instance is disposed.
+      if (MyEnv!=null && MyEnv!=DotnetEnv)
+      {
+          MyEnv.Dispose();
+      }
+    }
+    // Hashtable.Add is safe here because any existing key was removed above.
+    Environments.Add(ServiceName,DotnetEnv);
+    Monitor.Exit(ProtectEnvironments);
+  }
+
+  public void RemoveDotnetEnv(String ServiceName)
+  {
+    NvDotnetEnv MyEnv;
+
+    MyEnv=null;
+    Monitor.Enter(ProtectEnvironments);
+    // The lock must be released on the early return as well as at the end.
+    if (!Environments.Contains(ServiceName))
+    {
+      Monitor.Exit(ProtectEnvironments);
+      return;
+    }
+    MyEnv=(NvDotnetEnv)Environments[ServiceName];
+    Environments.Remove(ServiceName);
+    if (MyEnv!=null)
+    {
+      MyEnv.Dispose();
+    }
+    Monitor.Exit(ProtectEnvironments);
+  }
+
+  public NvDotnetEnv GetDotnetEnv(String ServiceName)
+  {
+    NvDotnetEnv DotnetEnv;
+
+    DotnetEnv=null;
+    Monitor.Enter(ProtectEnvironments);
+    DotnetEnv=null;
+    if (Environments.Contains(ServiceName))
+    {
+      DotnetEnv=(NvDotnetEnv)Environments[ServiceName];
+    }
+    Monitor.Exit(ProtectEnvironments);
+    return(DotnetEnv);
+  }
+
+  public void RemoveAll()
+  {
+    Clear();
+  }
+
+  public void Clear()
+  {
+    NvDotnetEnv MyEnv;
+    IDictionaryEnumerator iter=null;
+ 
+    MyEnv=null;
+    Monitor.Enter(ProtectEnvironments);
+    iter=(IDictionaryEnumerator )Environments.GetEnumerator();
+    while (iter.MoveNext())
+    {
+      // Every environment is disposed under the lock before the table is emptied.
+      MyEnv=(NvDotnetEnv)iter.Value;
+      if (MyEnv!=null)
+      {
+        MyEnv.Dispose();
+      }
+    }
+    Environments.Clear();
+    Monitor.Exit(ProtectEnvironments);
+  }
+}
+
+
+
+
+
+/// List of application domains
+///////////////////////////////
+
+public class NvAppDomains
+{
+  Hashtable Domains;
+  Object ProtectDomains;
+
+  public NvAppDomains()
+  {
+    ProtectDomains=new Object();
+    Domains=new Hashtable();
+  }
+
+  public void Remove(String Type,String Name)
+  {
+    String MyName=null;
+    AppDomain MyDomain=null;
+    Exception TheError=null;
+
+    // The key is Type + "::" + Name, for example "SERVICE::abc".
+    MyName=Type+"::"+Name;
+    Monitor.Enter(ProtectDomains);
+    if (!Domains.Contains(MyName))
+    {
+      Monitor.Exit(ProtectDomains);
+      return;
+    }
+    MyDomain=(AppDomain)Domains[MyName];
+    // The entry is removed before unloading, so a failed unload still leaves it out of the table.
+    Domains.Remove(MyName);
+    if (MyDomain!=null)
+    {
+      try
+      {
+        AppDomain.Unload(MyDomain);
+      }
+      catch (Exception e)
+      {
+        TheError=e;
+        Console.Write("Error UnlodDomain: ");
+        Console.WriteLine(TheError.Message);     
+      }
+    }
+    Monitor.Exit(ProtectDomains);
+  }
+
+  public void Clear()
+  {
+    AppDomain MyDomain;
+    IDictionaryEnumerator iter=null;
+    Exception TheError=null;
+
+    MyDomain=null;  
+    Monitor.Enter(ProtectDomains);
+    iter=(IDictionaryEnumerator )Domains.GetEnumerator();
+    while (iter.MoveNext())
+    {
+      MyDomain=(AppDomain)iter.Value;
+      if (MyDomain!=null)
+      {
+        try
+        {
+           AppDomain.Unload(MyDomain);
+        }
+        catch (Exception e)
+        {
+          TheError=e;
+          Console.Write("Error UnlodDomain: ");
+          Console.WriteLine(TheError.Message);     
+        }
+      }
+    }
+    Domains.Clear();
+    Monitor.Exit(ProtectDomains);
+  }
+} 
+
+/////////////////////////////////////////////////
+//// Implémentation des classes nvcmd et nvsint
+
+/// Wrapper du type NvServiceCommandI
+////////////////////////////////////
+public unsafe class NvCmd: MarshalByRefObject, nvcmd, IDisposable
+{
+  NvServiceCommand *GaldadexCommand;
+  String LastResult;
+
+  unsafe sbyte *ResultBuffer;
+  int ResultBufferSize;
+
+  public string sServiceName;
+
+  unsafe int SetBufferSize(int DataSize)
+  {
+    sbyte *ptr;
+
+    // SetBufferSize returns 1 when the current buffer already fits, 2 when it was grown, and 0
+    // when allocation fails. A size equal to ResultBufferSize does not fit, because one byte is
+    // kept for a terminator.
+    if (DataSize<ResultBufferSize) return(1);
+   
+    // First call
+    if (ResultBufferSize==0)
+    {
+      ResultBuffer=(sbyte *)NativeMethods.malloc((UIntPtr)1024u);
+      if (ResultBuffer==null) return(0);
+      ResultBufferSize=1024;
+    }
+     
+    if (DataSize<ResultBufferSize)
+    {
+      return(1);
+    }
+
+    // The buffer grows to exactly DataSize+1 bytes. For example, DataSize 1500 with a 1024-byte
+    // buffer reallocs to 1501 bytes and ResultBufferSize becomes 1501. On failure the old buffer
+    // and size stay unchanged.
+    ptr=(sbyte *)NativeMethods.realloc(ResultBuffer,(UIntPtr)(uint)(DataSize+1));
+    if (ptr==null)
+    {
+      return(0);
+    }
+    ResultBuffer=ptr;
+    ResultBufferSize=DataSize+1;
+    return(2);
+  }
+
+  private void Cleanup()
+  {
+    Clear();
+  }
+
+  public unsafe NvCmd(void* pCommand,String ServiceName) // Constructeur
+  {
+    GaldadexCommand=(NvServiceCommand*)pCommand;
+    LastResult="";
+    ResultBufferSize=0;
+    // ResultBufferSize must be set to 0 first so this call takes the first-call path and allocates
+    // the initial 1024-byte buffer.
+    SetBufferSize(0);
+    sServiceName=ServiceName;
+  }
+  
+  public unsafe NvCmd() // Constructeur
+  {
+    GaldadexCommand=null;
+    LastResult="";
+    ResultBufferSize=0;
+    SetBufferSize(0);
+    sServiceName="";
+  }
+
+  private void CleanupManaged()
+  {
+    Cleanup();
+  }
+
+  public unsafe void Clear()
+  {
+    // The buffer is freed only when one is owned, and the size is reset to 0 so a second Clear
+    // does not free it again.
+    if (ResultBufferSize!=0)
+    {
+      NativeMethods.free(ResultBuffer);
+    }
+    ResultBufferSize=0;
+  }
+
+  public virtual String GetResult()
+  {
+    return(LastResult);
+  }
+
+//////////////
+  protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+  {
+    if (disposing)
+    {
+      CleanupManaged();
+    }
+    else
+    {
+      Cleanup();
+    }
+  }
+
+  public void Dispose()
+  {
+    Dispose(true);
+    GC.SuppressFinalize(this);
+  }
+} 
+
+/// Wrapper du type NvDotnetCommand
+////////////////////////////////////
+public unsafe class NvsInt: MarshalByRefObject, nvsint, IDisposable
+{
+  NvDotnetCommand *GaldadexCommand;
+  String LastResult;
+
+  unsafe sbyte *ResultBuffer;
+  int ResultBufferSize;
+
+  unsafe int SetBufferSize(int DataSize)
+  {
+    sbyte *ptr;
+
+    if (DataSize<ResultBufferSize) return(1);
+   
+    // First call
+    if (ResultBufferSize==0)
+    {
+      ResultBuffer=(sbyte *)NativeMethods.malloc((UIntPtr)1024u);
+      if (ResultBuffer==null) return(0);
+      ResultBufferSize=1024;
+    }
+     
+    if (DataSize<ResultBufferSize)
+    {
+      return(1);
+    }
+
+    ptr=(sbyte *)NativeMethods.realloc(ResultBuffer,(UIntPtr)(uint)(DataSize+1));
+    if (ptr==null)
+    {
+      return(0);
+    }
+    ResultBuffer=ptr;
+    ResultBufferSize=DataSize+1;
+    return(2);
+  }
+
+ private void Cleanup()
+  {
+    Clear();
+  }
+
+  public unsafe NvsInt(void *pCommand) // Constructeur
+  {
+    GaldadexCommand=(NvDotnetCommand *)pCommand;
+    LastResult="";
+    ResultBufferSize=0;
+    // ResultBufferSize must be set to 0 first so this call allocates the initial 1024-byte buffer.
+    SetBufferSize(0);
+  }
+  
+  public unsafe NvsInt() // Constructeur
+  {
+    GaldadexCommand=null;
+    LastResult="";
+    ResultBufferSize=0;
+    SetBufferSize(0);
+  }
+
+  private void CleanupManaged()
+  {
+    Cleanup();
+  }
+
+  public unsafe void Clear()
+  {
+    // The buffer is freed only when one is owned, and the size is reset so a second Clear does not
+    // free it again.
+    if (ResultBufferSize!=0)
+    {
+      NativeMethods.free(ResultBuffer);
+    }
+    ResultBufferSize=0;
+  }
+
+  public virtual String GetResult()
+  {
+    return(LastResult);
+  }
+
+  protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+  {
+    if (disposing)
+    {
+      CleanupManaged();
+    }
+    else
+    {
+      Cleanup();
+    }
+  }
+
+  public void Dispose()
+  {
+    Dispose(true);
+    GC.SuppressFinalize(this);
+  }
+} 
+//////////////////////////////////////
+public unsafe class StringConvert
+{
+  public static unsafe String NewStringUTF(sbyte *MyString)
+  {
+    char *wmystring;
+    int psize;
+    int size;
+    String result=null;
+
+    if (MyString==null) return("");
+    int t=(int)(uint)NativeMethods.strlen(MyString); // pour le .net
+    // A null or zero-length input returns "" without calling the conversion.
+    if (t==0) return("");
+    // With a length of -1 the count includes the terminating null, so the wide copy is
+    // null-terminated and new String(char*) stops there. For example, "abc" gives psize 4, which
+    // is 8 bytes.
+    psize=NativeMethods.MultiByteToWideChar(NativeMethods.CP_UTF8, 0,   MyString, -1,  null, 0); 
+    size=psize;
+    if (((uint)size)>(uint)0x7fffffff) size=-1; else size=size*2;
+    wmystring = (char *)NativeMethods.malloc((UIntPtr)(uint)size);
+    NativeMethods.MultiByteToWideChar(NativeMethods.CP_UTF8, 0,   MyString, -1,    wmystring, psize);
+    result=new String(wmystring);
+    NativeMethods.free(wmystring);
+    return((String)result);
+  }
+
+  public static unsafe void ReleaseStringUTFChars(sbyte *MyString)
+  {
+    // Only pass memory from the same C runtime malloc, since it is released with its free.
+    if (MyString!=null)
+    {
+      NativeMethods.free(MyString);
+    }
+  }
+}
+/////////////////////////////////////
+// Fonctions natives utilisées par les wrappers
+internal static unsafe class NativeMethods
+{
+  public const uint CP_UTF8=65001;
+
+  [DllImport("msvcrt.dll", CallingConvention=CallingConvention.Cdecl)]
+  public static extern void* malloc(UIntPtr size);
+
+  [DllImport("msvcrt.dll", CallingConvention=CallingConvention.Cdecl)]
+  public static extern void* realloc(void* ptr, UIntPtr size);
+
+  [DllImport("msvcrt.dll", CallingConvention=CallingConvention.Cdecl)]
+  public static extern void free(void* ptr);
+
+  [DllImport("msvcrt.dll", CallingConvention=CallingConvention.Cdecl)]
+  public static extern UIntPtr strlen(sbyte* str);
+
+  [DllImport("kernel32.dll")]
+  public static extern int MultiByteToWideChar(uint CodePage, uint dwFlags, sbyte* lpMultiByteStr, int cbMultiByte, char* lpWideCharStr, int cchWideChar);
+}
+/////////////////////////////////////
+// Class globale à l'assembly
+public static class Globals
+{
+  /// <summary>
+  /// These single instances are shared by every caller in this domain.
+  /// </summary>
+  public static readonly NvAppDomains Domains=new NvAppDomains();
+  public static readonly NvDotnetEnvList Environments=new NvDotnetEnvList();
+};
+///////////////////////////////////////
+
+namespace nvdotnet
+{
+  public class PlaceholderClass
+  {
+    public PlaceholderClass()
+    {
+    }
+  }
+}
