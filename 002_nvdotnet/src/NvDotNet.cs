@@ -235,6 +235,37 @@ public class NvAppDomains
     Domains=new Hashtable();
   }
 
+  public AppDomain GetAdd(String Type,String Name)
+  {
+    String MyName=null;
+    AppDomain MyDomain=null;
+    Exception TheError=null;
+
+    // A missing domain is created under its key, which is also its friendly name.
+    MyName=Type+"::"+Name;
+    Monitor.Enter(ProtectDomains);
+    if (Domains.Contains(MyName))
+    {
+      MyDomain=(AppDomain)Domains[MyName];
+    }
+    else
+    {
+      try
+      {
+        MyDomain=AppDomain.CreateDomain(MyName);
+        Domains.Add(MyName,MyDomain);
+      }
+      catch (Exception e)
+      {
+        TheError=e;
+        Console.Write("Error CreateDomain: ");
+        Console.WriteLine(TheError.Message);
+      }
+    }
+    Monitor.Exit(ProtectDomains);
+    return(MyDomain);
+  }
+
   public void Remove(String Type,String Name)
   {
     String MyName=null;
@@ -301,6 +332,104 @@ public class NvAppDomains
 
 /////////////////////////////////////////////////
 //// Implémentation des classes nvcmd et nvsint
+
+/// Native command records handed by the server, and its callbacks
+///////////////////////////////////////////////////////////////////
+// Execute returns 1 when done and always sets DataSize to the reply's full byte count, even when
+// only BufferSize-1 bytes and a terminator fit. GetError returns a malloc'd UTF-8 string.
+[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+public unsafe delegate int NvExecuteFunction(void *Context,sbyte *Command,sbyte *Buffer,int BufferSize,int *DataSize);
+[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+public unsafe delegate void NvSetErrorFunction(void *Context,sbyte *Service,sbyte *Class,int Code,sbyte *Info);
+[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+public unsafe delegate sbyte *NvGetErrorFunction(void *Context,sbyte *InfoType);
+[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+public unsafe delegate void NvAddHttpHeaderFunction(void *Context,sbyte *Name,sbyte *Value);
+
+public unsafe struct NvServiceCommand
+{
+  public sbyte* SessionId, Class, Command, InContainer, OutContainer, MachineName, MachineUser, Language, Source;
+  public int NumParameters;
+  public sbyte** ParameterNames, ParameterValues;
+  public void* Context;
+  public IntPtr Execute, SetError, GetError, AddHttpHeader;
+}
+
+public unsafe struct NvDotnetCommand
+{
+  public sbyte* SessionId, Service, Class, Command, InContainer, OutContainer, Language, Source;
+  public int NumParameters;
+  public sbyte** ParameterNames, ParameterValues;
+  public void* Context;
+  public IntPtr Execute, SetError, GetError;
+}
+
+// Calls shared by NvCmd and NvsInt: strings go to the server as UTF-8 copies that are freed after
+// the call, and parameters are looked up in the record's two arrays.
+internal static unsafe class NvServer
+{
+  public static int Execute(IntPtr Function,void *Context,String Command,sbyte *Buffer,int BufferSize,int *DataSize)
+  {
+    sbyte *MyCommand;
+    int result;
+
+    MyCommand=StringConvert.GetStringUTFChars(Command);
+    result=((NvExecuteFunction)Marshal.GetDelegateForFunctionPointer(Function,typeof(NvExecuteFunction)))
+      (Context,MyCommand,Buffer,BufferSize,DataSize);
+    StringConvert.ReleaseStringUTFChars(MyCommand);
+    return(result);
+  }
+
+  public static void SetError(IntPtr Function,void *Context,String Service,String Class,int Code,String Info)
+  {
+    sbyte *MyService;
+    sbyte *MyClass;
+    sbyte *MyInfo;
+
+    MyService=StringConvert.GetStringUTFChars(Service);
+    MyClass=StringConvert.GetStringUTFChars(Class);
+    MyInfo=StringConvert.GetStringUTFChars(Info);
+    ((NvSetErrorFunction)Marshal.GetDelegateForFunctionPointer(Function,typeof(NvSetErrorFunction)))
+      (Context,MyService,MyClass,Code,MyInfo);
+    StringConvert.ReleaseStringUTFChars(MyService);
+    StringConvert.ReleaseStringUTFChars(MyClass);
+    StringConvert.ReleaseStringUTFChars(MyInfo);
+  }
+
+  public static String GetError(IntPtr Function,void *Context,String InfoType)
+  {
+    sbyte *MyInfoType;
+    sbyte *Error;
+    String result;
+
+    MyInfoType=StringConvert.GetStringUTFChars(InfoType);
+    Error=((NvGetErrorFunction)Marshal.GetDelegateForFunctionPointer(Function,typeof(NvGetErrorFunction)))
+      (Context,MyInfoType);
+    StringConvert.ReleaseStringUTFChars(MyInfoType);
+    result=StringConvert.NewStringUTF(Error);
+    StringConvert.ReleaseStringUTFChars(Error);
+    return(result);
+  }
+
+  // Returns the index of the named parameter, or -1.
+  public static int FindParameter(int NumParameters,sbyte **Names,String ParameterName)
+  {
+    int i;
+
+    for (i=0;i<NumParameters;i++)
+    {
+      if (StringConvert.NewStringUTF(Names[i])==ParameterName) return(i);
+    }
+    return(-1);
+  }
+
+  // Returns "" for an index out of range.
+  public static String GetItem(int NumParameters,sbyte **Items,int Index)
+  {
+    if (Index<0 || Index>=NumParameters) return("");
+    return(StringConvert.NewStringUTF(Items[Index]));
+  }
+}
 
 /// Wrapper du type NvServiceCommandI
 ////////////////////////////////////
@@ -393,6 +522,83 @@ public unsafe class NvCmd: MarshalByRefObject, nvcmd, IDisposable
   public virtual String GetResult()
   {
     return(LastResult);
+  }
+
+  public unsafe bool Command(String CommandString)
+  {
+    int ret;
+    int DataSize=0;
+
+    LastResult="";
+    ret=NvServer.Execute(GaldadexCommand->Execute,GaldadexCommand->Context,CommandString,
+      ResultBuffer,ResultBufferSize,&DataSize);
+    // As in nvcdn.Command, a reply that did not fit is fetched again into the grown buffer.
+    if (ret==1 && DataSize>=ResultBufferSize)
+    {
+      SetBufferSize(DataSize);
+      ret=NvServer.Execute(GaldadexCommand->Execute,GaldadexCommand->Context,"NV_CMD=|LOCAL:GET_LAST_OUTPUT_BUFFER|",
+        ResultBuffer,ResultBufferSize,&DataSize);
+    }
+    if (ret==1)
+      LastResult=StringConvert.NewStringUTF(ResultBuffer);
+    return(ret==1);
+  }
+
+  public unsafe void SetError(String ErrorClass,int ErrorCode,String ErrorInfo)
+  {
+    NvServer.SetError(GaldadexCommand->SetError,GaldadexCommand->Context,sServiceName,ErrorClass,ErrorCode,ErrorInfo);
+  }
+
+  public unsafe String GetError(String InfoType)
+  {
+    return(NvServer.GetError(GaldadexCommand->GetError,GaldadexCommand->Context,InfoType));
+  }
+
+  public unsafe void AddHttpHeader(String headerName,String headerValue)
+  {
+    sbyte *MyName;
+    sbyte *MyValue;
+
+    MyName=StringConvert.GetStringUTFChars(headerName);
+    MyValue=StringConvert.GetStringUTFChars(headerValue);
+    ((NvAddHttpHeaderFunction)Marshal.GetDelegateForFunctionPointer(GaldadexCommand->AddHttpHeader,typeof(NvAddHttpHeaderFunction)))
+      (GaldadexCommand->Context,MyName,MyValue);
+    StringConvert.ReleaseStringUTFChars(MyName);
+    StringConvert.ReleaseStringUTFChars(MyValue);
+  }
+
+  public bool IsCommand(String Class,String Command,String Source)
+  {
+    return(String.Equals(Class,GetClass(),StringComparison.OrdinalIgnoreCase)
+      && String.Equals(Command,GetCommand(),StringComparison.OrdinalIgnoreCase)
+      && String.Equals(Source,GetSource(),StringComparison.OrdinalIgnoreCase));
+  }
+
+  public unsafe String GetSessionId() { return(StringConvert.NewStringUTF(GaldadexCommand->SessionId)); }
+  public unsafe String GetClass() { return(StringConvert.NewStringUTF(GaldadexCommand->Class)); }
+  public unsafe String GetCommand() { return(StringConvert.NewStringUTF(GaldadexCommand->Command)); }
+  public unsafe String GetInContainer() { return(StringConvert.NewStringUTF(GaldadexCommand->InContainer)); }
+  public unsafe String GetOutContainer() { return(StringConvert.NewStringUTF(GaldadexCommand->OutContainer)); }
+  public unsafe String GetMachineName() { return(StringConvert.NewStringUTF(GaldadexCommand->MachineName)); }
+  public unsafe String GetMachineUser() { return(StringConvert.NewStringUTF(GaldadexCommand->MachineUser)); }
+  public unsafe String GetLanguage() { return(StringConvert.NewStringUTF(GaldadexCommand->Language)); }
+  public unsafe String GetSource() { return(StringConvert.NewStringUTF(GaldadexCommand->Source)); }
+  public unsafe int GetNumParameters() { return(GaldadexCommand->NumParameters); }
+
+  public unsafe bool ParameterExist(String ParameterName)
+  {
+    return(NvServer.FindParameter(GaldadexCommand->NumParameters,GaldadexCommand->ParameterNames,ParameterName)>=0);
+  }
+
+  public unsafe String GetParameter(String ParameterName)
+  {
+    return(NvServer.GetItem(GaldadexCommand->NumParameters,GaldadexCommand->ParameterValues,
+      NvServer.FindParameter(GaldadexCommand->NumParameters,GaldadexCommand->ParameterNames,ParameterName)));
+  }
+
+  public unsafe String GetParameterName(int Index)
+  {
+    return(NvServer.GetItem(GaldadexCommand->NumParameters,GaldadexCommand->ParameterNames,Index));
   }
 
 //////////////
@@ -497,6 +703,67 @@ public unsafe class NvsInt: MarshalByRefObject, nvsint, IDisposable
     return(LastResult);
   }
 
+  public unsafe int Command(String CommandString)
+  {
+    int ret;
+    int DataSize=0;
+
+    LastResult="";
+    ret=NvServer.Execute(GaldadexCommand->Execute,GaldadexCommand->Context,CommandString,
+      ResultBuffer,ResultBufferSize,&DataSize);
+    // As in nvcdn.Command, a reply that did not fit is fetched again into the grown buffer.
+    if (ret==1 && DataSize>=ResultBufferSize)
+    {
+      SetBufferSize(DataSize);
+      ret=NvServer.Execute(GaldadexCommand->Execute,GaldadexCommand->Context,"NV_CMD=|LOCAL:GET_LAST_OUTPUT_BUFFER|",
+        ResultBuffer,ResultBufferSize,&DataSize);
+    }
+    if (ret==1)
+      LastResult=StringConvert.NewStringUTF(ResultBuffer);
+    return(ret);
+  }
+
+  public unsafe void SetError(String ErrorInfo)
+  {
+    NvServer.SetError(GaldadexCommand->SetError,GaldadexCommand->Context,GetService(),GetClass(),0,ErrorInfo);
+  }
+
+  public unsafe void SetErrorEx(String ErrorService,String ErrorClass,int ErrorCode,String ErrorInfo)
+  {
+    NvServer.SetError(GaldadexCommand->SetError,GaldadexCommand->Context,ErrorService,ErrorClass,ErrorCode,ErrorInfo);
+  }
+
+  public unsafe String GetError(String InfoType)
+  {
+    return(NvServer.GetError(GaldadexCommand->GetError,GaldadexCommand->Context,InfoType));
+  }
+
+  public unsafe String GetSessionId() { return(StringConvert.NewStringUTF(GaldadexCommand->SessionId)); }
+  public unsafe String GetService() { return(StringConvert.NewStringUTF(GaldadexCommand->Service)); }
+  public unsafe String GetClass() { return(StringConvert.NewStringUTF(GaldadexCommand->Class)); }
+  public unsafe String GetCommand() { return(StringConvert.NewStringUTF(GaldadexCommand->Command)); }
+  public unsafe String GetInContainer() { return(StringConvert.NewStringUTF(GaldadexCommand->InContainer)); }
+  public unsafe String GetOutContainer() { return(StringConvert.NewStringUTF(GaldadexCommand->OutContainer)); }
+  public unsafe String GetLanguage() { return(StringConvert.NewStringUTF(GaldadexCommand->Language)); }
+  public unsafe String GetSource() { return(StringConvert.NewStringUTF(GaldadexCommand->Source)); }
+  public unsafe int GetNumParameters() { return(GaldadexCommand->NumParameters); }
+
+  public unsafe bool ParameterExist(String ParameterName)
+  {
+    return(NvServer.FindParameter(GaldadexCommand->NumParameters,GaldadexCommand->ParameterNames,ParameterName)>=0);
+  }
+
+  public unsafe String GetParameter(String ParameterName)
+  {
+    return(NvServer.GetItem(GaldadexCommand->NumParameters,GaldadexCommand->ParameterValues,
+      NvServer.FindParameter(GaldadexCommand->NumParameters,GaldadexCommand->ParameterNames,ParameterName)));
+  }
+
+  public unsafe String GetParameterName(int Index)
+  {
+    return(NvServer.GetItem(GaldadexCommand->NumParameters,GaldadexCommand->ParameterNames,Index));
+  }
+
   protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
   {
     if (disposing)
@@ -540,6 +807,19 @@ public unsafe class StringConvert
     result=new String(wmystring);
     NativeMethods.free(wmystring);
     return((String)result);
+  }
+
+  // A malloc'd null-terminated UTF-8 copy, for ReleaseStringUTFChars to free.
+  public static unsafe sbyte *GetStringUTFChars(String MyString)
+  {
+    byte[] bytes;
+    sbyte *result;
+
+    bytes=System.Text.Encoding.UTF8.GetBytes(MyString+"\0");
+    result=(sbyte *)NativeMethods.malloc((UIntPtr)(uint)bytes.Length);
+    if (result==null) return(null);
+    Marshal.Copy(bytes,0,(IntPtr)result,bytes.Length);
+    return(result);
   }
 
   public static unsafe void ReleaseStringUTFChars(sbyte *MyString)
