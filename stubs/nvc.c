@@ -47,7 +47,7 @@ void NvCloseRequestW(uint64_t Request)
 uint32_t NvCommandW(uint64_t Request, const uint16_t *Command, uint16_t *Buffer, int BufferSize, int *DataSize)
 {
   NvRequest *MyRequest = (NvRequest *)(uintptr_t)Request;
-  const uint16_t *Output = Command;
+  const uint16_t *Output;
   size_t Length, Copied;
 
   *DataSize = 0;
@@ -55,18 +55,15 @@ uint32_t NvCommandW(uint64_t Request, const uint16_t *Command, uint16_t *Buffer,
     Buffer[0] = 0;
   if (!StartsWith(Command, "NV_CMD="))
     return 0;
-  Length = WideLength(Command);
-  if (StartsWith(Command, "NV_CMD=|LOCAL:GET_LAST_OUTPUT_BUFFER|"))
+  if (!StartsWith(Command, "NV_CMD=|LOCAL:GET_LAST_OUTPUT_BUFFER|"))
   {
-    Output = MyRequest->LastOutput;
-    Length = Output ? WideLength(Output) : 0;
-  }
-  else
-  {
+    Length = WideLength(Command) + 1;
     free(MyRequest->LastOutput);
-    MyRequest->LastOutput = malloc((Length + 1) * sizeof(uint16_t));
-    memcpy(MyRequest->LastOutput, Command, (Length + 1) * sizeof(uint16_t));
+    MyRequest->LastOutput = malloc(Length * sizeof(uint16_t));
+    memcpy(MyRequest->LastOutput, Command, Length * sizeof(uint16_t));
   }
+  Output = MyRequest->LastOutput;
+  Length = Output ? WideLength(Output) : 0;
   Copied = BufferSize > 0 && Length > (size_t)BufferSize - 1 ? (size_t)BufferSize - 1 : Length;
   if (BufferSize > 0 && Output)
   {
