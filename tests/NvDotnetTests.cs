@@ -62,6 +62,30 @@ public class NvDotnetTests
     Assert.Null(List.GetDotnetEnv("B"));
   }
 
+  [Fact]
+  public void ListGoesOnWhenADisposalFails()
+  {
+    NvDotnetEnvList List=new NvDotnetEnvList();
+    NvDotnetEnv Other=Loaded();
+
+    List.AddDotnetEnv("A",new FailingEnv());
+    List.AddDotnetEnv("A",new FailingEnv());
+    List.RemoveDotnetEnv("A");
+    List.AddDotnetEnv("A",new FailingEnv());
+    List.AddDotnetEnv("B",Other);
+    List.Clear();
+    Assert.Null(Other.obj);
+    Assert.Null(List.GetDotnetEnv("A"));
+  }
+
+  class FailingEnv: NvDotnetEnv
+  {
+    protected override void Dispose(bool disposing)
+    {
+      throw new AppDomainUnloadedException();
+    }
+  }
+
   static NvDotnetEnv Loaded()
   {
     NvDotnetEnv Env=new NvDotnetEnv();

@@ -135,6 +135,7 @@ public class NvDotnetEnvList
   public void AddDotnetEnv(String ServiceName,NvDotnetEnv DotnetEnv)
   {
     NvDotnetEnv MyEnv;
+    Exception TheError=null;
 
     Monitor.Enter(ProtectEnvironments);
     MyEnv=null;
@@ -146,7 +147,16 @@ public class NvDotnetEnvList
       // instance is disposed.
       if (MyEnv!=null && MyEnv!=DotnetEnv)
       {
+        try
+        {
           MyEnv.Dispose();
+        }
+        catch (Exception e)
+        {
+          TheError=e;
+          Console.Write("Error Dispose: ");
+          Console.WriteLine(TheError.Message);
+        }
       }
     }
     // Hashtable.Add is safe here because any existing key was removed above.
@@ -157,6 +167,7 @@ public class NvDotnetEnvList
   public void RemoveDotnetEnv(String ServiceName)
   {
     NvDotnetEnv MyEnv;
+    Exception TheError=null;
 
     MyEnv=null;
     Monitor.Enter(ProtectEnvironments);
@@ -170,7 +181,16 @@ public class NvDotnetEnvList
     Environments.Remove(ServiceName);
     if (MyEnv!=null)
     {
-      MyEnv.Dispose();
+      try
+      {
+        MyEnv.Dispose();
+      }
+      catch (Exception e)
+      {
+        TheError=e;
+        Console.Write("Error Dispose: ");
+        Console.WriteLine(TheError.Message);
+      }
     }
     Monitor.Exit(ProtectEnvironments);
   }
@@ -198,6 +218,7 @@ public class NvDotnetEnvList
   public void Clear()
   {
     NvDotnetEnv MyEnv;
+    Exception TheError=null;
     IDictionaryEnumerator iter=null;
  
     MyEnv=null;
@@ -209,7 +230,16 @@ public class NvDotnetEnvList
       MyEnv=(NvDotnetEnv)iter.Value;
       if (MyEnv!=null)
       {
-        MyEnv.Dispose();
+        try
+        {
+          MyEnv.Dispose();
+        }
+        catch (Exception e)
+        {
+          TheError=e;
+          Console.Write("Error Dispose: ");
+          Console.WriteLine(TheError.Message);
+        }
       }
     }
     Environments.Clear();
