@@ -4,7 +4,7 @@ using System.Text;
 
 namespace Galdadex
 {
-	public class nvcdn
+	public class nvcdn: IDisposable
 	{
 		[DllImport("nvc.dll",CharSet=CharSet.Unicode)]
 		public static extern ulong NvOpenRequestW([MarshalAs(UnmanagedType.LPWStr)]string ConnectString);
@@ -36,13 +36,20 @@ namespace Galdadex
 			NvResult="";
 		}
 		/// <summary>
-		/// The request handle is released only here, so it lives until garbage collection.
+		/// The request handle is released here unless Dispose has released it already.
 		/// </summary>
 		~nvcdn()
 		{
 			if (MyRequest!=0)
 				NvCloseRequestW(MyRequest);
 			MyRequest=0;
+		}
+		public void Dispose()
+		{
+			if (MyRequest!=0)
+				NvCloseRequestW(MyRequest);
+			MyRequest=0;
+			GC.SuppressFinalize(this);
 		}
 		public int Command(string CommandString)
 		{
