@@ -132,10 +132,26 @@ public class NvDotnetEnvList
     Environments=new Hashtable();
   }
 
+  // A failed disposal is printed, so that the caller still releases the lock and goes on.
+  static void DisposeEnv(NvDotnetEnv MyEnv)
+  {
+    Exception TheError=null;
+
+    try
+    {
+      MyEnv.Dispose();
+    }
+    catch (Exception e)
+    {
+      TheError=e;
+      Console.Write("Error Dispose: ");
+      Console.WriteLine(TheError.Message);
+    }
+  }
+
   public void AddDotnetEnv(String ServiceName,NvDotnetEnv DotnetEnv)
   {
     NvDotnetEnv MyEnv;
-    Exception TheError=null;
 
     Monitor.Enter(ProtectEnvironments);
     MyEnv=null;
@@ -147,16 +163,7 @@ public class NvDotnetEnvList
       // instance is disposed.
       if (MyEnv!=null && MyEnv!=DotnetEnv)
       {
-        try
-        {
-          MyEnv.Dispose();
-        }
-        catch (Exception e)
-        {
-          TheError=e;
-          Console.Write("Error Dispose: ");
-          Console.WriteLine(TheError.Message);
-        }
+        DisposeEnv(MyEnv);
       }
     }
     // Hashtable.Add is safe here because any existing key was removed above.
@@ -167,7 +174,6 @@ public class NvDotnetEnvList
   public void RemoveDotnetEnv(String ServiceName)
   {
     NvDotnetEnv MyEnv;
-    Exception TheError=null;
 
     MyEnv=null;
     Monitor.Enter(ProtectEnvironments);
@@ -181,16 +187,7 @@ public class NvDotnetEnvList
     Environments.Remove(ServiceName);
     if (MyEnv!=null)
     {
-      try
-      {
-        MyEnv.Dispose();
-      }
-      catch (Exception e)
-      {
-        TheError=e;
-        Console.Write("Error Dispose: ");
-        Console.WriteLine(TheError.Message);
-      }
+      DisposeEnv(MyEnv);
     }
     Monitor.Exit(ProtectEnvironments);
   }
@@ -218,7 +215,6 @@ public class NvDotnetEnvList
   public void Clear()
   {
     NvDotnetEnv MyEnv;
-    Exception TheError=null;
     IDictionaryEnumerator iter=null;
  
     MyEnv=null;
@@ -230,16 +226,7 @@ public class NvDotnetEnvList
       MyEnv=(NvDotnetEnv)iter.Value;
       if (MyEnv!=null)
       {
-        try
-        {
-          MyEnv.Dispose();
-        }
-        catch (Exception e)
-        {
-          TheError=e;
-          Console.Write("Error Dispose: ");
-          Console.WriteLine(TheError.Message);
-        }
+        DisposeEnv(MyEnv);
       }
     }
     Environments.Clear();
