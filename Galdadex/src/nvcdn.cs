@@ -64,7 +64,6 @@ namespace Galdadex
 			if (ret==1 && NewBufSize>=BufSize)
 			{
 				BufSize=NewBufSize+1;
-				Buffer=null;
 				Buffer=new StringBuilder(BufSize);
 				ret=NvCommandW(MyRequest, "NV_CMD=|LOCAL:GET_LAST_OUTPUT_BUFFER|", 
 					Buffer, BufSize, ref NewBufSize);

@@ -1,7 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
-using System.Security.Permissions;
-using System.Runtime.ConstrainedExecution;
 using System.Collections;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -41,7 +38,6 @@ public class NvDotnetEnv: IDisposable
 
   public int LoadClass(String DirName,String ClassName)
   {
-    int result;
     AppDomain domain;
     String MyType;
     Exception TheError;
@@ -95,7 +91,7 @@ public class NvDotnetEnv: IDisposable
 
 ///////////////////////
 
-  protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+  protected virtual void Dispose(bool disposing)
   {
     // Both paths run the same cleanup, which unloads the class.
     if (disposing)
@@ -198,7 +194,6 @@ public class NvDotnetEnvList
 
     DotnetEnv=null;
     Monitor.Enter(ProtectEnvironments);
-    DotnetEnv=null;
     if (Environments.Contains(ServiceName))
     {
       DotnetEnv=(NvDotnetEnv)Environments[ServiceName];
@@ -219,7 +214,7 @@ public class NvDotnetEnvList
  
     MyEnv=null;
     Monitor.Enter(ProtectEnvironments);
-    iter=(IDictionaryEnumerator )Environments.GetEnumerator();
+    iter=Environments.GetEnumerator();
     while (iter.MoveNext())
     {
       // Every environment is disposed under the lock before the table is emptied.
@@ -324,7 +319,7 @@ public class NvAppDomains
 
     MyDomain=null;  
     Monitor.Enter(ProtectDomains);
-    iter=(IDictionaryEnumerator )Domains.GetEnumerator();
+    iter=Domains.GetEnumerator();
     while (iter.MoveNext())
     {
       MyDomain=(AppDomain)iter.Value;
@@ -619,7 +614,7 @@ public unsafe class NvCmd: MarshalByRefObject, nvcmd, IDisposable
   }
 
 //////////////
-  protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+  protected virtual void Dispose(bool disposing)
   {
     if (disposing)
     {
@@ -781,7 +776,7 @@ public unsafe class NvsInt: MarshalByRefObject, nvsint, IDisposable
     return(NvServer.GetItem(GaldadexCommand->NumParameters,GaldadexCommand->ParameterNames,Index));
   }
 
-  protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+  protected virtual void Dispose(bool disposing)
   {
     if (disposing)
     {
@@ -810,20 +805,19 @@ public unsafe class StringConvert
     String result=null;
 
     if (MyString==null) return("");
-    int t=(int)(uint)NativeMethods.strlen(MyString); // pour le .net
     // A null or zero-length input returns "" without calling the conversion.
-    if (t==0) return("");
+    if (NativeMethods.strlen(MyString)==UIntPtr.Zero) return("");
     // With a length of -1 the count includes the terminating null, so the wide copy is
     // null-terminated and new String(char*) stops there. For example, "abc" gives psize 4, which
     // is 8 bytes.
     psize=NativeMethods.MultiByteToWideChar(NativeMethods.CP_UTF8, 0,   MyString, -1,  null, 0); 
     size=psize;
-    if (((uint)size)>(uint)0x7fffffff) size=-1; else size=size*2;
+    if ((uint)size>int.MaxValue) size=-1; else size=size*2;
     wmystring = (char *)NativeMethods.malloc((UIntPtr)(uint)size);
     NativeMethods.MultiByteToWideChar(NativeMethods.CP_UTF8, 0,   MyString, -1,    wmystring, psize);
     result=new String(wmystring);
     NativeMethods.free(wmystring);
-    return((String)result);
+    return(result);
   }
 
   // A malloc'd null-terminated UTF-8 copy, for ReleaseStringUTFChars to free.
