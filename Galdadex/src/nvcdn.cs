@@ -26,11 +26,11 @@ namespace Galdadex
 			Buffer=new StringBuilder(BufSize);
 			NvResult="";
 		}
-		public nvcdn(string ConnecString)
+		public nvcdn(string ConnectString)
 		{
 			// The caller's string is prefixed directly, so it must end with its own separator if
 			// one is needed.
-			MyRequest=NvOpenRequestW(ConnecString+"Unicode=\"YES\"");
+			MyRequest=NvOpenRequestW(ConnectString+"Unicode=\"YES\"");
 			BufSize=256;
 			Buffer=new StringBuilder(BufSize);
 			NvResult="";

@@ -36,7 +36,7 @@ public class NvDotnetEnv: IDisposable
     UnLoadClass();
   }
 
-  public int LoadClass(String DirName,String ClassName)
+  public int LoadClass(String AssemblyFile,String ClassName)
   {
     AppDomain domain;
     String MyType;
@@ -56,10 +56,10 @@ public class NvDotnetEnv: IDisposable
 
     try
     {
-      // DirName is the assembly file path and ClassName the full type name. The object is created
+      // AssemblyFile is the assembly's path and ClassName the full type name. The object is created
       // in the service domain and used here through a proxy.
       obj=(ServiceEntryPoint)domain.CreateInstanceFromAndUnwrap
-        (DirName,ClassName); 
+        (AssemblyFile,ClassName); 
     }
     catch (Exception e)
     {
@@ -443,7 +443,7 @@ internal static unsafe class NvServer
   }
 }
 
-/// Wrapper du type NvServiceCommandI
+/// Wrapper du type NvServiceCommand
 ////////////////////////////////////
 public unsafe class NvCmd: MarshalByRefObject, nvcmd, IDisposable
 {
